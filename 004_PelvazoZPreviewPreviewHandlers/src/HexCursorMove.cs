@@ -1,0 +1,10 @@
+using System.Windows.Forms;
+using Pelvazo.ZPreview.Configuration;
+
+namespace Pelvazo.ZPreview.PreviewHandlers
+{
+    /// <summary>
+    /// Readonly record struct, so copies compare by value and never change.
+    /// </summary>
+    internal readonly record struct HexCursorMove(int CursorPosition, int SelectionAnchor, int SelectionEnd);
+}
