@@ -1,5 +1,4 @@
 using System.Windows.Forms;
-using Pelvazo.ZPreview.Configuration;
 
 namespace Pelvazo.ZPreview.PreviewHandlers
 {

@@ -137,7 +137,7 @@ public sealed partial class HexInspectorPanel : UserControl
         {
             // This Guid constructor reads the first three fields little-endian and takes the last
             // eight bytes as they stand.
-            var guid = new Guid(data[..16]);
+            var guid = new Guid(data[..16].ToArray());
             AddRow("Guid", guid.ToString());
         }
 

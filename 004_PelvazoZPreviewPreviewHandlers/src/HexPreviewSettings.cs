@@ -23,7 +23,22 @@ public enum HexAsciiMode
     /// <summary>
     /// Renders compact PUA fallback glyphs for unprintable values.
     /// </summary>
-    FallbackGlyphs
+    FallbackGlyphs,
+
+    /// <summary>
+    /// Uses no encoding: printable ASCII as it is, every other byte as a middle dot.
+    /// </summary>
+    Hide,
+
+    /// <summary>
+    /// Decodes each byte with the OEM code page.
+    /// </summary>
+    Oem,
+
+    /// <summary>
+    /// Decodes each byte with the ANSI code page.
+    /// </summary>
+    Ansi
 }
 
 /// <summary>

@@ -550,7 +550,7 @@ namespace Pelvazo.ZPreview.PreviewHandlers
             // Covers only the bytes actually read, so a file that shrank leaves no zero bytes at
             // the end.
             using var memoryStream = new MemoryStream(buffer, 0, totalBytesRead, writable: false);
-            using var reader = new StreamReader(memoryStream, encoding, detectEncodingFromByteOrderMarks: detectBom, bufferSize: -1, leaveOpen: false);
+            using var reader = new StreamReader(memoryStream, encoding, detectEncodingFromByteOrderMarks: detectBom, bufferSize: 1024, leaveOpen: false);
 
             var text = await reader.ReadToEndAsync(cancellationToken).ConfigureAwait(false);
             return new TextPreviewLoadResult(
