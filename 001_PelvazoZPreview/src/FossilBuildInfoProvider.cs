@@ -119,6 +119,6 @@ public static class FossilBuildInfoProvider
 
         // Splitting on both '\r' and '\n' with RemoveEmptyEntries handles CRLF and LF alike and
         // drops blank lines.
-        return text.Split(['\r', '\n'], StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
+        return text.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries).Select(line => line.Trim()).Where(line => line.Length > 0);
     }
 }

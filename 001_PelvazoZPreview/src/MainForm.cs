@@ -960,10 +960,10 @@ public sealed class MainForm : Form
         }
 
         // The current mode is taken from this extension's override first, then from the default
-        // order. If neither lists the handler, it is added as Auto.
+        // order. If neither lists the handler, it is added as Automatic.
         var currentPreference = extensionPreferences.FirstOrDefault(preference => string.Equals(preference.Id, selectedItem.Handler.Id, StringComparison.Ordinal))
             ?? _settingsService.GetDefaultOrderSnapshot(configurableHandlers).FirstOrDefault(preference => string.Equals(preference.Id, selectedItem.Handler.Id, StringComparison.Ordinal));
-        var mode = currentPreference?.Mode ?? PreviewHandlerMode.Auto;
+        var mode = currentPreference?.Mode ?? PreviewHandlerMode.Automatic;
 
         // The handler is removed and reinserted at index 0, so it appears once, and first, while
         // the other entries keep their order. For example, [b, a, c] with a selected becomes [a,

@@ -43,6 +43,7 @@ public static class Program
                 logging.AddConfiguration(hostContext.Configuration.GetSection("Logging"));
                 logging.AddConsole();
                 logging.AddDebug();
+                logging.AddProvider(new FileLoggerProvider(Path.Combine(SettingsStore.DefaultSettingsDirectory, "ZPreview.log")));
             })
             .ConfigureServices((_, services) =>
             {

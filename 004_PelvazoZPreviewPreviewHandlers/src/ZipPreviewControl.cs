@@ -58,10 +58,14 @@ internal sealed class ZipPreviewControl : UserControl, IPreviewStatusSource, IFi
         handlerPanel.Controls.Add(new Label { Text = "Handler", Dock = DockStyle.Left, Width = 60, TextAlign = System.Drawing.ContentAlignment.MiddleLeft });
 
         _entryPreviewPanel = new Panel { Dock = DockStyle.Fill };
+        // The size is set first, so the distance fits before the container is docked; the list
+        // then keeps its width.
         var splitContainer = new SplitContainer
         {
+            Size = new Size(1000, 600),
             Dock = DockStyle.Fill,
             Orientation = Orientation.Vertical,
+            FixedPanel = FixedPanel.Panel1,
             SplitterDistance = 420
         };
         splitContainer.Panel1.Controls.Add(_entryListView);

@@ -86,10 +86,13 @@ internal sealed class SqlitePreviewControl : UserControl, IPreviewStatusSource, 
         _resultListView.ColumnClick += (_, e) => SortByColumn(e.Column);
         _resultListView.MouseDoubleClick += (_, e) => ShowCell(e.Location);
 
+        // Each size is set first, so the distance fits before the container is docked.
         var querySplit = new SplitContainer
         {
+            Size = new Size(800, 600),
             Dock = DockStyle.Fill,
             Orientation = Orientation.Horizontal,
+            FixedPanel = FixedPanel.Panel1,
             SplitterDistance = 120
         };
         querySplit.Panel1.Controls.Add(editorPanel);
@@ -97,8 +100,10 @@ internal sealed class SqlitePreviewControl : UserControl, IPreviewStatusSource, 
 
         var mainSplit = new SplitContainer
         {
+            Size = new Size(1000, 600),
             Dock = DockStyle.Fill,
             Orientation = Orientation.Vertical,
+            FixedPanel = FixedPanel.Panel1,
             SplitterDistance = 220
         };
         mainSplit.Panel1.Controls.Add(_objectListBox);

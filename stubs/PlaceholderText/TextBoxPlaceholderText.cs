@@ -34,6 +34,6 @@ internal static class TextBoxPlaceholderText
         SendMessage(textBox.Handle, EM_SETCUEBANNER, (IntPtr)1, textBox.PlaceholderText);
     }
 
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern IntPtr SendMessage(IntPtr hWnd, uint msg, IntPtr wParam, string lParam);
+    [DllImport("user32.dll")]
+    private static extern IntPtr SendMessage(IntPtr hWnd, uint msg, IntPtr wParam, [MarshalAs(UnmanagedType.LPWStr)] string lParam);
 }
