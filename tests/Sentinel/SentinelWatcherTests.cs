@@ -3,7 +3,7 @@ using Pelvazo.Events;
 using Pelvazo.Sentinel;
 using Xunit;
 
-namespace ZPreview.Tests.Pelvazo;
+namespace ZPreview.Tests.Sentinel;
 
 public sealed class SentinelWatcherTests
 {
@@ -51,7 +51,7 @@ public sealed class SentinelWatcherTests
     public void KeyCarriesCodeAndAlt()
     {
         using var watcher = new SentinelWatcher(_directory);
-        global::Pelvazo.Events.KeyEventArgs? raised = null;
+        Pelvazo.Events.KeyEventArgs? raised = null;
         watcher.Key += (_, e) => raised = e;
         SentinelRecord.Write(_directory, 3, 'K', commandChar: 0x72, page: 'A');
 
@@ -73,7 +73,7 @@ public sealed class SentinelWatcherTests
         watcher.Poll();
 
         var error = Assert.Single(errors);
-        Assert.IsType<global::Pelvazo.Exceptions.SentinelException>(error);
+        Assert.IsType<Pelvazo.Exceptions.SentinelException>(error);
         Assert.Equal('W', SentinelRecord.ReadHandshake(_directory));
     }
 
