@@ -73,7 +73,7 @@ internal sealed class AppHost : IDisposable
     /// On the UI thread: waits until ZPreview shows the file with the handler.
     /// </summary>
     public void WaitForPreview(string path, string handler) =>
-        Ui.WaitFor(() => FileLabel.Text == path && Status.StartsWith("Handler: " + handler + " |"), $"{handler} showing {path}");
+        Ui.WaitFor(() => FileLabel.Text == path && Status.StartsWith("Handler: " + handler + " |"), $"{handler} showing {path}", () => $"{FileLabel.Text} | {Status}");
 
     /// <summary>
     /// On the UI thread: opens the Commands menu and returns its items.
