@@ -775,7 +775,7 @@ public sealed class MainForm : Form
             return TryExecuteAppCommand(commandId);
         }
 
-        if (_activePreviewControl is IPreviewCommandHandler commandHandler &&
+        if (FindCommandHandler(_activePreviewControl) is { } commandHandler &&
             string.Equals(commandSource, _activeHandler?.Id, StringComparison.Ordinal))
         {
             return commandHandler.TryExecuteCommand(commandId);
@@ -783,6 +783,14 @@ public sealed class MainForm : Form
 
         return false;
     }
+
+    /// <summary>
+    /// The preview control itself, or the first control inside it, that runs handler commands: the
+    /// hex preview holds its byte view in a split container.
+    /// </summary>
+    private static IPreviewCommandHandler? FindCommandHandler(Control? control) =>
+        control as IPreviewCommandHandler
+        ?? control?.Controls.Cast<Control>().Select(FindCommandHandler).FirstOrDefault(handler => handler is not null);
 
     private bool TryExecuteAppCommand(string commandId)
     {

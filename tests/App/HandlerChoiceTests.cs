@@ -73,6 +73,26 @@ public sealed class HandlerChoiceTests
     }
 
     [Fact]
+    public void HexCommandsReachTheByteViewInsideItsContainer()
+    {
+        var path = _files.Write("bytes.bin", new byte[] { 0, 1, 2, 3, 4, 5 });
+        using var app = new AppHost();
+
+        Ui.Run(() =>
+        {
+            app.Select(path);
+            app.WaitForPreview(path, "Hex");
+            var hex = Ui.Find<Pelvazo.ZPreview.PreviewHandlers.HexPreviewControl>(app.Preview!);
+            Ui.WaitFor(() => hex.StatusText.StartsWith("Hex |"), "the hex load");
+            app.RunCommand("Hex: Extend Right");
+            app.RunCommand("Hex: Extend Right");
+            Assert.Equal(new byte[] { 0, 1 }, hex.GetSelectionSample(8));
+            app.RunCommand("Hex: Select All");
+            Assert.Equal(6, hex.GetSelectionLength());
+        });
+    }
+
+    [Fact]
     public void ArchiveEntriesArePreviewedByTheOtherHandlers()
     {
         var archives = new[]
