@@ -32,13 +32,21 @@ internal static class SentinelRecord
         }
 
         writer.Flush();
-        File.WriteAllBytes(PathIn(directory), stream.ToArray());
+        // Shared as ZTreeWin shares it, so ZPreview may read it and write its answer meanwhile.
+        using var file = new FileStream(PathIn(directory), FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
+        file.Write(stream.ToArray(), 0, (int)stream.Length);
     }
 
     /// <summary>
     /// The handshake byte, offset 6: 'W' while no answer has been written.
     /// </summary>
-    public static char ReadHandshake(string directory) => (char)File.ReadAllBytes(PathIn(directory))[6];
+    public static char ReadHandshake(string directory)
+    {
+        // Shared for writing, as ZTreeWin reads it, so ZPreview can write its answer meanwhile.
+        using var stream = new FileStream(PathIn(directory), FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+        stream.Position = 6;
+        return (char)stream.ReadByte();
+    }
 
     public static string NewDirectory()
     {

@@ -29,6 +29,9 @@ internal sealed class SqlitePreviewControl : UserControl, IPreviewStatusSource, 
     private CancellationTokenSource? _queryCts;
     private SqliteConnection? _queryConnection;
     private Task<QueryResult>? _queryTask;
+    // Held while a query's connection is interrupted or closed, so an interrupt never meets a
+    // connection that its worker thread is closing.
+    private readonly object _connectionLock = new();
     private int _sortColumn = -1;
     private bool _sortAscending;
 
@@ -240,10 +243,12 @@ internal sealed class SqlitePreviewControl : UserControl, IPreviewStatusSource, 
         }
 
         _queryCts.Cancel();
-        var connection = _queryConnection;
-        if (connection?.Handle is { } handle)
+        lock (_connectionLock)
         {
-            SQLitePCL.raw.sqlite3_interrupt(handle);
+            if (_queryConnection is { State: System.Data.ConnectionState.Open } connection)
+            {
+                SQLitePCL.raw.sqlite3_interrupt(connection.Handle);
+            }
         }
 
         _queryCts = null;
@@ -286,29 +291,38 @@ internal sealed class SqlitePreviewControl : UserControl, IPreviewStatusSource, 
         SetStatus($"SQLite | {_objectCount:N0} tables and views | {result!.Rows.Count:N0} rows returned");
     }
 
-    private static QueryResult ReadRows(SqliteConnection connection, string sql, CancellationToken cancellationToken)
+    private QueryResult ReadRows(SqliteConnection connection, string sql, CancellationToken cancellationToken)
     {
-        using var ownedConnection = connection;
-        connection.Open();
-        using var command = connection.CreateCommand();
-        command.CommandText = sql;
-        using var reader = command.ExecuteReader();
-        var columns = new List<string>();
-        for (var index = 0; index < reader.FieldCount; index++)
+        try
         {
-            columns.Add(reader.GetName(index));
-        }
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = sql;
+            using var reader = command.ExecuteReader();
+            var columns = new List<string>();
+            for (var index = 0; index < reader.FieldCount; index++)
+            {
+                columns.Add(reader.GetName(index));
+            }
 
-        var rows = new List<object?[]>();
-        while (reader.Read())
+            var rows = new List<object?[]>();
+            while (reader.Read())
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                var values = new object?[reader.FieldCount];
+                reader.GetValues(values!);
+                rows.Add(values);
+            }
+
+            return new QueryResult(columns, rows);
+        }
+        finally
         {
-            cancellationToken.ThrowIfCancellationRequested();
-            var values = new object?[reader.FieldCount];
-            reader.GetValues(values!);
-            rows.Add(values);
+            lock (_connectionLock)
+            {
+                connection.Dispose();
+            }
         }
-
-        return new QueryResult(columns, rows);
     }
 
     private void ShowRows(QueryResult result)

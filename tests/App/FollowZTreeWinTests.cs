@@ -115,6 +115,8 @@ public sealed class FollowZTreeWinTests
         {
             app.Select(first);
             app.WaitForPreview(first, "Text");
+            // The text loads after it is shown; its status would replace the frozen one.
+            Ui.WaitFor(() => app.Status.EndsWith("1 lines"), "the text load");
             app.RunCommand("Toggle Freeze");
             Assert.Equal("Resume Following", app.Button("Resume Following").Text);
             Assert.Equal(first + " [Frozen]", app.FileLabel.Text);

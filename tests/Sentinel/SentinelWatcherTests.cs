@@ -1,3 +1,4 @@
+using System.IO;
 using Pelvazo.Enums;
 using Pelvazo.Events;
 using Pelvazo.Sentinel;
@@ -75,6 +76,27 @@ public sealed class SentinelWatcherTests
         var error = Assert.Single(errors);
         Assert.IsType<Pelvazo.Exceptions.SentinelException>(error);
         Assert.Equal('W', SentinelRecord.ReadHandshake(_directory));
+    }
+
+    [Fact]
+    public void ARecordStillBeingWrittenWaitsWithoutError()
+    {
+        using var watcher = new SentinelWatcher(_directory);
+        var errors = 0;
+        watcher.Error += (_, _) => errors++;
+        SentinelRecord.Write(_directory, 4, 'S', "whole.txt");
+        var whole = File.ReadAllBytes(SentinelRecord.PathIn(_directory));
+
+        foreach (var length in new[] { 0, 10, whole.Length - 1 })
+        {
+            File.WriteAllBytes(SentinelRecord.PathIn(_directory), whole.Take(length).ToArray());
+            Assert.False(watcher.Poll());
+        }
+
+        File.WriteAllBytes(SentinelRecord.PathIn(_directory), whole);
+        Assert.True(watcher.Poll());
+        Assert.Equal("whole.txt", watcher.ThisPath);
+        Assert.Equal(0, errors);
     }
 
     [Fact]

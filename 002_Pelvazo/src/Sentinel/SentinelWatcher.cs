@@ -119,7 +119,7 @@ public sealed class SentinelWatcher : IDisposable
     private bool HandleRecord(byte[] record)
     {
         var header = new SentinelHeader();
-        string thisPath, otherPath, entryLine;
+        string? thisPath, otherPath, entryLine;
         try
         {
             using var reader = new BinaryReader(new MemoryStream(record, writable: false));
@@ -129,7 +129,12 @@ public sealed class SentinelWatcher : IDisposable
             otherPath = ReadString(record, ref position);
             entryLine = ReadString(record, ref position);
         }
-        catch (System.Exception exception) when (exception is Exceptions.SentinelException or EndOfStreamException)
+        catch (EndOfStreamException)
+        {
+            // Still being written: the next poll reads it whole.
+            return false;
+        }
+        catch (Exceptions.SentinelException exception)
         {
             // A broken record is reported once, not on every poll that finds it unchanged.
             if (_lastFailedRecord is null || !_lastFailedRecord.AsSpan().SequenceEqual(record))
@@ -142,7 +147,8 @@ public sealed class SentinelWatcher : IDisposable
         }
 
         _lastFailedRecord = null;
-        if (header.Handshake != WAITING_HANDSHAKE || header.Sequence == _lastHandledSequence)
+        if (thisPath is null || otherPath is null || entryLine is null
+            || header.Handshake != WAITING_HANDSHAKE || header.Sequence == _lastHandledSequence)
             return false;
 
         _lastHandledSequence = header.Sequence;
@@ -204,16 +210,13 @@ public sealed class SentinelWatcher : IDisposable
     }
 
     /// <summary>
-    /// A NUL-terminated UTF-8 string; a missing terminator ends it at the end of the record.
+    /// A NUL-terminated UTF-8 string; null when its terminator is not written yet.
     /// </summary>
-    private static string ReadString(byte[] record, ref int position)
+    private static string? ReadString(byte[] record, ref int position)
     {
-        if (position >= record.Length)
-            return string.Empty;
-
-        var end = Array.IndexOf(record, (byte)0, position);
+        var end = position < record.Length ? Array.IndexOf(record, (byte)0, position) : -1;
         if (end < 0)
-            end = record.Length;
+            return null;
 
         var text = Encoding.UTF8.GetString(record, position, end - position);
         position = end + 1;

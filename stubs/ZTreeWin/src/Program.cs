@@ -72,7 +72,12 @@ internal static class Program
             record.Add(0);
         }
 
-        File.WriteAllBytes(sentinelPath, record.ToArray());
+        // Shared for reading and writing, so ZPreview can read the record and write its answer
+        // while this handle is still open.
+        using (var stream = new FileStream(sentinelPath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete))
+        {
+            stream.Write(record.ToArray(), 0, record.Count);
+        }
 
         var deadline = DateTime.UtcNow.AddSeconds(5);
         while (DateTime.UtcNow < deadline)
