@@ -14,7 +14,6 @@ public sealed class ConfigurationForm : Form
 {
     private readonly ILogger<ConfigurationForm> _logger;
     private readonly PreviewHandlerCatalog _catalog;
-    private readonly PreviewCommandService _commandService;
     private readonly PreviewSettingsService _settingsService;
     private readonly IReadOnlyList<IPreviewHandler> _orderHandlers;
     private readonly IReadOnlyList<IPreviewHandler> _configurableHandlers;
@@ -38,7 +37,6 @@ public sealed class ConfigurationForm : Form
     {
         _logger = logger;
         _catalog = catalog;
-        _commandService = commandService;
         _settingsService = settingsService;
         _orderHandlers = catalog.DefaultOrderHandlers;
         _configurableHandlers = catalog.ConfigurableHandlers;

@@ -148,8 +148,6 @@ internal sealed class SqlitePreviewControl : UserControl, IPreviewStatusSource, 
         catch (AggregateException)
         {
         }
-
-        SqliteConnection.ClearAllPools();
     }
 
     protected override void Dispose(bool disposing)
@@ -222,18 +220,19 @@ internal sealed class SqlitePreviewControl : UserControl, IPreviewStatusSource, 
             return;
         }
 
-        _queryCts = new CancellationTokenSource();
-        _queryConnection = new SqliteConnection(_connectionString);
+        var cts = new CancellationTokenSource();
+        var connection = new SqliteConnection(_connectionString);
+        _queryCts = cts;
+        _queryConnection = connection;
         _runButton.Text = "Stop";
         SetStatus("SQLite | Running...");
-        var connection = _queryConnection;
-        var cts = _queryCts;
         _queryTask = Task.Run(() => ReadRows(connection, sql, cts.Token));
         _ = ShowResultAsync(_queryTask, cts);
     }
 
     /// <summary>
-    /// Interrupts the statement that SQLite is stepping and closes its connection.
+    /// Interrupts the statement that SQLite is stepping; the query's worker then closes its
+    /// connection.
     /// </summary>
     private void StopQuery()
     {

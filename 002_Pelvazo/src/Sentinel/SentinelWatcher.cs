@@ -35,15 +35,13 @@ public sealed class SentinelWatcher : IDisposable
     public string SentinelPath { get; }
 
     /// <summary>
-    /// The header, paths and entry line of the last record handled.
+    /// The header and paths of the last record handled.
     /// </summary>
     public SentinelHeader Header { get; private set; }
 
     public string ThisPath { get; private set; } = string.Empty;
 
     public string OtherPath { get; private set; } = string.Empty;
-
-    public string EntryLine { get; private set; } = string.Empty;
 
     /// <summary>
     /// Command 'S': ThisPath is the highlighted entry, OtherPath the other pane's.
@@ -155,7 +153,6 @@ public sealed class SentinelWatcher : IDisposable
         Header = header;
         ThisPath = thisPath;
         OtherPath = otherPath;
-        EntryLine = entryLine;
 
         var response = CommandResponse.OK;
         try
