@@ -46,7 +46,7 @@ public sealed class EmbeddedPreviewProvider : IEmbeddedPreviewProvider
             control.Dock = System.Windows.Forms.DockStyle.Fill;
             // A status text supplied by the control wins, but only when it is not blank; otherwise
             // the handler's display name is shown.
-            var statusText = control is IPreviewStatusSource statusSource && !string.IsNullOrWhiteSpace(statusSource.StatusText)
+            var statusText = MainForm.FindInPreview<IPreviewStatusSource>(control) is { } statusSource && !string.IsNullOrWhiteSpace(statusSource.StatusText)
                 ? statusSource.StatusText
                 : $"Preview | {handler.DisplayName}";
             return new EmbeddedPreviewResult(handler, control, statusText);

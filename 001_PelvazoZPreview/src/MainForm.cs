@@ -595,7 +595,7 @@ public sealed class MainForm : Form
             _activeHandler = handler;
             _activePreviewControl = handler.CreatePreviewControl(path);
             _activePreviewControl.Dock = DockStyle.Fill;
-            if (_activePreviewControl is IPreviewStatusSource statusSource)
+            if (FindInPreview<IPreviewStatusSource>(_activePreviewControl) is { } statusSource)
             {
                 statusSource.StatusTextChanged += OnPreviewStatusTextChanged;
             }
@@ -627,7 +627,7 @@ public sealed class MainForm : Form
             filePreview.ReleaseFileResources();
         }
 
-        if (_activePreviewControl is IPreviewStatusSource statusSource)
+        if (FindInPreview<IPreviewStatusSource>(_activePreviewControl) is { } statusSource)
         {
             statusSource.StatusTextChanged -= OnPreviewStatusTextChanged;
         }
@@ -775,7 +775,7 @@ public sealed class MainForm : Form
             return TryExecuteAppCommand(commandId);
         }
 
-        if (FindCommandHandler(_activePreviewControl) is { } commandHandler &&
+        if (FindInPreview<IPreviewCommandHandler>(_activePreviewControl) is { } commandHandler &&
             string.Equals(commandSource, _activeHandler?.Id, StringComparison.Ordinal))
         {
             return commandHandler.TryExecuteCommand(commandId);
@@ -785,12 +785,12 @@ public sealed class MainForm : Form
     }
 
     /// <summary>
-    /// The preview control itself, or the first control inside it, that runs handler commands: the
-    /// hex preview holds its byte view in a split container.
+    /// The preview control itself, or the first control inside it, that is a T (a command handler
+    /// or status source): the hex preview holds its byte view in a split container.
     /// </summary>
-    private static IPreviewCommandHandler? FindCommandHandler(Control? control) =>
-        control as IPreviewCommandHandler
-        ?? control?.Controls.Cast<Control>().Select(FindCommandHandler).FirstOrDefault(handler => handler is not null);
+    internal static T? FindInPreview<T>(Control? control) where T : class =>
+        control as T
+        ?? control?.Controls.Cast<Control>().Select(FindInPreview<T>).FirstOrDefault(found => found is not null);
 
     private bool TryExecuteAppCommand(string commandId)
     {
@@ -1139,7 +1139,7 @@ public sealed class MainForm : Form
         }
 
         // A control's own status text is included only when it is not blank.
-        if (previewControl is IPreviewStatusSource statusSource && !string.IsNullOrWhiteSpace(statusSource.StatusText))
+        if (FindInPreview<IPreviewStatusSource>(previewControl) is { } statusSource && !string.IsNullOrWhiteSpace(statusSource.StatusText))
         {
             parts.Add(statusSource.StatusText);
         }

@@ -84,6 +84,7 @@ public sealed class HandlerChoiceTests
             app.WaitForPreview(path, "Hex");
             var hex = Ui.Find<Pelvazo.ZPreview.PreviewHandlers.HexPreviewControl>(app.Preview!);
             Ui.WaitFor(() => hex.StatusText.StartsWith("Hex |"), "the hex load");
+            Assert.EndsWith(" | " + hex.StatusText, app.Status);
             app.RunCommand("Hex: Extend Right");
             app.RunCommand("Hex: Extend Right");
             Assert.Equal(new byte[] { 0, 1 }, hex.GetSelectionSample(8));

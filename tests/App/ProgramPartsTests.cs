@@ -148,7 +148,7 @@ public sealed class SamplePluginHandler : PreviewHandlerBase
         Assert.Equal("trunk, release", FossilBuildInfoProvider.ParseTags("branch trunk\ntag trunk\ntag release\nsym-x y\ntag \n"));
         Assert.Null(FossilBuildInfoProvider.ParseTags(null));
 
-        var info = FossilBuildInfoProvider.Load();
+        var info = FossilBuildInfoProvider.Load(typeof(ProgramPartsTests).Assembly);
         Assert.Null(info.Revision);
         Assert.Equal("https://fossil.example/project/timeline", info.RevisionUrl);
         Assert.Equal("https://fossil.example/project/info/abc", new FossilBuildInfo("abc", "", "").RevisionUrl);
