@@ -209,15 +209,10 @@ public sealed class ConfigurationForm : Form
 
     private void AddExtension(string text)
     {
-        var extension = text.Trim().ToLowerInvariant();
+        var extension = PreviewSettingsService.NormalizeExtension(text.Trim());
         if (extension.Length == 0)
         {
             return;
-        }
-
-        if (!extension.StartsWith("."))
-        {
-            extension = "." + extension;
         }
 
         if (!_extensionOverrides.ContainsKey(extension))

@@ -373,7 +373,7 @@ public sealed class PreviewSettingsService : IPreviewUiStateStore
             .ToList() ?? [];
     }
 
-    private static string NormalizeExtension(string? extension)
+    internal static string NormalizeExtension(string? extension)
     {
         if (string.IsNullOrWhiteSpace(extension))
             return string.Empty;

@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 
@@ -30,53 +29,13 @@ internal sealed class HexPreviewSettingsControl : UserControl
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.AutoSize));
         layout.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100F));
 
-        // Only families that offer Regular are listed; a stored family outside this list leaves the
-        // combo box empty.
-        var fontFamilyComboBox = new ComboBox
-        {
-            Dock = DockStyle.Fill,
-            DropDownStyle = ComboBoxStyle.DropDownList
-        };
-        var fontFamilies = FontFamily.Families
-            .Where(family => family.IsStyleAvailable(FontStyle.Regular))
-            .OrderBy(family => family.Name, StringComparer.CurrentCultureIgnoreCase)
-            .Select(family => family.Name)
-            .ToArray();
-        fontFamilyComboBox.Items.AddRange(fontFamilies.Cast<object>().ToArray());
-        fontFamilyComboBox.SelectedItem = fontFamilies.FirstOrDefault(name => string.Equals(name, _settings.FontFamily, StringComparison.OrdinalIgnoreCase));
-        fontFamilyComboBox.SelectedIndexChanged += (_, _) =>
-        {
-            if (fontFamilyComboBox.SelectedItem is string fontFamily)
-            {
-                _settings.FontFamily = fontFamily;
-            }
-        };
-
-        var fontSizeNumericUpDown = new NumericUpDown
-        {
-            Dock = DockStyle.Left,
-            DecimalPlaces = 1,
-            Minimum = 6M,
-            Maximum = 32M,
-            Value = (decimal)_settings.FontSizeInPoints
-        };
-        fontSizeNumericUpDown.ValueChanged += (_, _) => _settings.FontSizeInPoints = (float)fontSizeNumericUpDown.Value;
-
-        var fontStyleComboBox = new ComboBox
-        {
-            Dock = DockStyle.Left,
-            DropDownStyle = ComboBoxStyle.DropDownList
-        };
-        fontStyleComboBox.Items.AddRange(Enum.GetNames<FontStyle>().Cast<object>().ToArray());
-        fontStyleComboBox.SelectedItem = Enum.GetNames<FontStyle>().FirstOrDefault(name => string.Equals(name, _settings.FontStyle, StringComparison.OrdinalIgnoreCase))
-                                         ?? nameof(FontStyle.Regular);
-        fontStyleComboBox.SelectedIndexChanged += (_, _) =>
-        {
-            if (fontStyleComboBox.SelectedItem is string fontStyle)
-            {
-                _settings.FontStyle = fontStyle;
-            }
-        };
+        var (fontFamilyComboBox, fontSizeNumericUpDown, fontStyleComboBox) = FontSettingEditors.Create(
+            _settings.FontFamily,
+            _settings.FontSizeInPoints,
+            _settings.FontStyle,
+            fontFamily => _settings.FontFamily = fontFamily,
+            fontSize => _settings.FontSizeInPoints = fontSize,
+            fontStyle => _settings.FontStyle = fontStyle);
 
         // Zero lets the control fit the line length to its width.
         var bytesPerLineNumericUpDown = new NumericUpDown

@@ -79,69 +79,25 @@ namespace Pelvazo.ZPreview.PreviewHandlers
                 AutoSize = true,
                 Anchor = AnchorStyles.Left
             };
-            var fontFamilyComboBox = new ComboBox
-            {
-                Dock = DockStyle.Fill,
-                DropDownStyle = ComboBoxStyle.DropDownList
-            };
-            // Only families that offer Regular are listed; a stored family outside this list
-            // leaves the combo box empty.
-            var fontFamilies = FontFamily.Families
-                .Where(family => family.IsStyleAvailable(FontStyle.Regular))
-                .OrderBy(family => family.Name, StringComparer.CurrentCultureIgnoreCase)
-                .Select(family => family.Name)
-                .ToArray();
-            fontFamilyComboBox.Items.AddRange(fontFamilies.Cast<object>().ToArray());
-            fontFamilyComboBox.SelectedItem = fontFamilies.FirstOrDefault(name => string.Equals(name, _settings.FontFamily, StringComparison.OrdinalIgnoreCase));
-            fontFamilyComboBox.SelectedIndexChanged += (_, _) =>
-            {
-                if (fontFamilyComboBox.SelectedItem is string fontFamily)
-                {
-                    _settings.FontFamily = fontFamily;
-                }
-            };
-
             var fontSizeLabel = new Label
             {
                 Text = "Size",
                 AutoSize = true,
                 Anchor = AnchorStyles.Left
             };
-            // A stored size outside 6 to 32 makes setting Value throw ArgumentOutOfRangeException
-            // while the control is built.
-            var fontSizeNumericUpDown = new NumericUpDown
-            {
-                Dock = DockStyle.Left,
-                DecimalPlaces = 1,
-                Minimum = 6M,
-                Maximum = 32M,
-                Value = (decimal)_settings.FontSizeInPoints
-            };
-            fontSizeNumericUpDown.ValueChanged += (_, _) => _settings.FontSizeInPoints = (float)fontSizeNumericUpDown.Value;
-
             var fontStyleLabel = new Label
             {
                 Text = "Style",
                 AutoSize = true,
                 Anchor = AnchorStyles.Left
             };
-            var fontStyleComboBox = new ComboBox
-            {
-                Dock = DockStyle.Left,
-                DropDownStyle = ComboBoxStyle.DropDownList
-            };
-            fontStyleComboBox.Items.AddRange(Enum.GetNames<FontStyle>().Cast<object>().ToArray());
-            // An unknown stored style shows Regular, but the setting itself changes only when the
-            // user picks a style.
-            fontStyleComboBox.SelectedItem = Enum.GetNames<FontStyle>().FirstOrDefault(name => string.Equals(name, _settings.FontStyle, StringComparison.OrdinalIgnoreCase))
-                                             ?? nameof(FontStyle.Regular);
-            fontStyleComboBox.SelectedIndexChanged += (_, _) =>
-            {
-                if (fontStyleComboBox.SelectedItem is string fontStyle)
-                {
-                    _settings.FontStyle = fontStyle;
-                }
-            };
+            var (fontFamilyComboBox, fontSizeNumericUpDown, fontStyleComboBox) = FontSettingEditors.Create(
+                _settings.FontFamily,
+                _settings.FontSizeInPoints,
+                _settings.FontStyle,
+                fontFamily => _settings.FontFamily = fontFamily,
+                fontSize => _settings.FontSizeInPoints = fontSize,
+                fontStyle => _settings.FontStyle = fontStyle);
 
             layout.Controls.Add(encodingLabel, 0, 0);
             layout.Controls.Add(_encodingComboBox, 1, 0);

@@ -139,9 +139,9 @@ internal sealed class ZipPreviewControl : UserControl, IPreviewStatusSource, IFi
             return;
         }
 
+        ReleaseEntryPreview();
         if (entry.IsDirectory || _source is null)
         {
-            ReleaseEntryPreview();
             PopulateHandlers([]);
             ShowMessage(entry.IsDirectory ? "The selected entry is a directory." : "The archive is closed.");
             return;
@@ -149,7 +149,6 @@ internal sealed class ZipPreviewControl : UserControl, IPreviewStatusSource, IFi
 
         try
         {
-            ReleaseEntryPreview();
             _entryPath = _source.ExtractEntryToTemporaryFile(entry);
             _temporaryFiles.Add(_entryPath);
         }

@@ -399,19 +399,13 @@ internal sealed class SqlitePreviewControl : UserControl, IPreviewStatusSource, 
     private static string QuoteIdentifier(string name) => "\"" + name.Replace("\"", "\"\"") + "\"";
 
     /// <summary>
-    /// An unknown style name becomes Regular, and a family that cannot be built falls back to
-    /// Consolas at the same size.
+    /// A family that cannot be built falls back to Consolas at the same size.
     /// </summary>
     private static Font CreateFont(string family, float size, string styleName)
     {
-        if (!Enum.TryParse(styleName, ignoreCase: true, out FontStyle fontStyle))
-        {
-            fontStyle = FontStyle.Regular;
-        }
-
         try
         {
-            return new Font(family, size, fontStyle);
+            return SqlitePreviewSettingsControl.CreateFont(family, size, styleName);
         }
         catch (ArgumentException)
         {

@@ -200,7 +200,7 @@ internal sealed class SqlitePreviewSettingsControl : UserControl
         }
     }
 
-    private static Font CreateFont(string family, float size, string styleName)
+    internal static Font CreateFont(string family, float size, string styleName)
     {
         // Any unparsable style name becomes Regular instead of failing.
         if (!Enum.TryParse(styleName, ignoreCase: true, out FontStyle fontStyle))
