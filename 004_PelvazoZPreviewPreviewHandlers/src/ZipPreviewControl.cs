@@ -104,7 +104,7 @@ internal sealed class ZipPreviewControl : UserControl, IPreviewStatusSource, IFi
 
     public event EventHandler? StatusTextChanged;
 
-    private string EntryStatusText => _entryPreview?.Control is IPreviewStatusSource statusSource && !string.IsNullOrWhiteSpace(statusSource.StatusText)
+    private string EntryStatusText => FindStatusSource(_entryPreview?.Control) is { } statusSource && !string.IsNullOrWhiteSpace(statusSource.StatusText)
         ? statusSource.StatusText
         : _entryPreview?.StatusText ?? string.Empty;
 
@@ -183,7 +183,7 @@ internal sealed class ZipPreviewControl : UserControl, IPreviewStatusSource, IFi
     {
         ReleaseEntryPreview();
         _entryPreview = _embeddedPreviewProvider.CreatePreview(_entryPath!, preferredHandlerId);
-        if (_entryPreview.Control is IPreviewStatusSource statusSource)
+        if (FindStatusSource(_entryPreview.Control) is { } statusSource)
         {
             statusSource.StatusTextChanged += OnEntryStatusTextChanged;
         }
@@ -197,7 +197,7 @@ internal sealed class ZipPreviewControl : UserControl, IPreviewStatusSource, IFi
     {
         if (_entryPreview is not null)
         {
-            if (_entryPreview.Control is IPreviewStatusSource statusSource)
+            if (FindStatusSource(_entryPreview.Control) is { } statusSource)
             {
                 statusSource.StatusTextChanged -= OnEntryStatusTextChanged;
             }
@@ -214,6 +214,14 @@ internal sealed class ZipPreviewControl : UserControl, IPreviewStatusSource, IFi
 
         _entryPreviewPanel.Controls.Clear();
     }
+
+    /// <summary>
+    /// The entry's control itself, or the first control inside it, that is a status source: the hex
+    /// preview holds its byte view in a split container.
+    /// </summary>
+    private static IPreviewStatusSource? FindStatusSource(Control? control) =>
+        control as IPreviewStatusSource
+        ?? control?.Controls.Cast<Control>().Select(FindStatusSource).FirstOrDefault(found => found is not null);
 
     private void OnEntryStatusTextChanged(object? sender, EventArgs e)
     {
