@@ -482,6 +482,13 @@ public sealed class MainForm : Form
     private void ResumePreviewUpdates()
     {
         _isPaused = false;
+        if (_isFrozen)
+        {
+            // A frozen preview shows its file again; the held path waits for the unfreeze.
+            LoadPreview(_displayedPath, preferredHandler: null);
+            return;
+        }
+
         // Resume falls back to the controller's current path when nothing is pending. LoadPreview
         // handles a null result by showing "No file selected".
         var pendingPath = _pendingPath ?? _controller.CurrentPath;
@@ -493,6 +500,13 @@ public sealed class MainForm : Form
     {
         _isFrozen = isFrozen;
         _freezeButton.Text = isFrozen ? "Resume Following" : "Freeze";
+
+        if (!isFrozen && _isPaused)
+        {
+            // While minimized the held path stays pending; restoring the window loads it.
+            UpdateFileLabel(_displayedPath, isPaused: true, isFrozen: false);
+            return;
+        }
 
         if (!isFrozen)
         {
@@ -640,8 +654,12 @@ public sealed class MainForm : Form
         }
 
         _activeHandler = null;
-        // Clear also removes any placeholder label, so after this call the panel is always empty.
-        _previewPanel.Controls.Clear();
+        // Any placeholder label left is disposed, which also removes it, so after this call the
+        // panel is always empty.
+        foreach (var placeholder in _previewPanel.Controls.Cast<Control>().ToList())
+        {
+            placeholder.Dispose();
+        }
     }
 
     private void PopulateHandlerList(IReadOnlyList<IPreviewHandler> handlers)
@@ -921,7 +939,11 @@ public sealed class MainForm : Form
 
     private void ShowPlaceholder(string message)
     {
-        _previewPanel.Controls.Clear();
+        foreach (var previous in _previewPanel.Controls.Cast<Control>().ToList())
+        {
+            previous.Dispose();
+        }
+
         _previewPanel.Controls.Add(new Label
         {
             Dock = DockStyle.Fill,
@@ -1130,7 +1152,7 @@ public sealed class MainForm : Form
         var parts = new List<string>
         {
             "Handler: " + handler.DisplayName,
-            $"Size: {info.Length:N0} bytes"
+            info.Exists ? $"Size: {info.Length:N0} bytes" : "The file no longer exists"
         };
 
         if (previewControl is IEncodingAwarePreview encodingPreview)

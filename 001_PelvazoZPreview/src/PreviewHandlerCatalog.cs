@@ -197,15 +197,28 @@ public sealed class PreviewHandlerCatalog : IDisposable
 
         foreach (var candidateType in candidateTypes)
         {
-            // ActivatorUtilities resolves constructor parameters from the service provider.
-            if (ActivatorUtilities.CreateInstance(_serviceProvider, candidateType) is not IPreviewHandler handler)
+            IPreviewHandler? handler;
+            try
             {
+                // ActivatorUtilities resolves constructor parameters from the service provider.
+                handler = ActivatorUtilities.CreateInstance(_serviceProvider, candidateType) as IPreviewHandler;
+                if (handler is null)
+                {
+                    continue;
+                }
+
+                // Settings are applied before the handler is listed, so no caller sees an
+                // unconfigured handler.
+                _settingsService.ApplyConfiguration(handler);
+            }
+            catch (Exception exception)
+            {
+                // One handler that cannot be created or configured is logged and skipped, so the
+                // rest still load and are sorted.
+                _logger.LogWarning(exception, "Failed to create preview handler {HandlerType}.", candidateType.FullName);
                 continue;
             }
 
-            // Settings are applied before the handler is listed, so no caller sees an unconfigured
-            // handler.
-            _settingsService.ApplyConfiguration(handler);
             _handlers.Add(handler);
             _logger.LogDebug(
                 "Registered preview handler {HandlerId} ({HandlerType}).",

@@ -353,10 +353,10 @@ public sealed class PreviewSettingsService : IPreviewUiStateStore
         IReadOnlyList<IPreviewHandler> handlers)
     {
         var knownIds = handlers.Select(handler => handler.Id).ToHashSet(StringComparer.Ordinal);
-        // Unlike EnsureCompletePreferences this also drops the registered placeholder id, since no
-        // handler carries it.
+        // Like EnsureCompletePreferences this keeps the registered placeholder id, which no
+        // handler carries.
         return ClonePreferences(source)
-            .Where(preference => knownIds.Contains(preference.Id))
+            .Where(preference => knownIds.Contains(preference.Id) || IsSpecialPreferenceId(preference.Id))
             .ToList();
     }
 

@@ -79,5 +79,10 @@ internal static partial class ArchivePreviewSourceFactory
         {
             return false;
         }
+        catch (InvalidDataException)
+        {
+            // Corrupt or truncated compressed data is not a supported archive.
+            return false;
+        }
     }
 }

@@ -40,6 +40,7 @@ public sealed class HexPreviewControl : UserControl, IFileResourcePreview, IPrev
 	private long _cursorPosition;
 	private bool _selectionDragActive;
 	private HexColumnKind _activeColumn;
+	private int _wheelDelta;
 
 	// Remember caret per file path
 	private static readonly Dictionary<string, long> _cursorPositions = new(StringComparer.OrdinalIgnoreCase);
@@ -150,7 +151,7 @@ public sealed class HexPreviewControl : UserControl, IFileResourcePreview, IPrev
 		for (var index = 0; index < sample.Length; index++)
 		{
 			// TryGetByte may reload the window around each position, so sampling can move the
-			// window away from the viewport.
+			// window away from the viewport until the end of the sample.
 			if (!TryGetByte(start + index, out var value))
 			{
 				if (index == 0)
@@ -165,6 +166,8 @@ public sealed class HexPreviewControl : UserControl, IFileResourcePreview, IPrev
 			sample[index] = value;
 		}
 
+		// Sampling may have moved the loaded window away from the visible lines.
+		EnsureViewportWindowLoaded();
 		return sample;
 	}
 
@@ -179,7 +182,10 @@ public sealed class HexPreviewControl : UserControl, IFileResourcePreview, IPrev
 		if (disposing)
 			ReleaseFileResources();
 
+		var font = Font;
 		base.Dispose(disposing);
+		if (disposing)
+			font.Dispose();
 	}
 
 	private void Reload()
@@ -363,7 +369,7 @@ public sealed class HexPreviewControl : UserControl, IFileResourcePreview, IPrev
 		}
 	}
 
-	private bool HitTest(Point location, out int byteIndex, out HexColumnKind column)
+	private bool HitTest(Point location, out long byteIndex, out HexColumnKind column)
 	{
 		byteIndex = -1;
 		column = HexColumnKind.None;
@@ -384,9 +390,9 @@ public sealed class HexPreviewControl : UserControl, IFileResourcePreview, IPrev
 		{
 			var columnIndex = (int)((x - _hexColumnX) / (3 * _charWidth));
 			columnIndex = Math.Clamp(columnIndex, 0, _bytesPerLine - 1);
-			var pos = line * _bytesPerLine + columnIndex;
+			var pos = (long)line * _bytesPerLine + columnIndex;
 			// Clicks past the end of the last, short line land on the final byte.
-			byteIndex = (int)Math.Min(pos, _fileLength - 1);
+			byteIndex = Math.Min(pos, _fileLength - 1);
 			column = HexColumnKind.Hex;
 			return true;
 		}
@@ -395,8 +401,8 @@ public sealed class HexPreviewControl : UserControl, IFileResourcePreview, IPrev
 		{
 			var columnIndex = (int)((x - _asciiColumnX) / _charWidth);
 			columnIndex = Math.Clamp(columnIndex, 0, _bytesPerLine - 1);
-			var pos = line * _bytesPerLine + columnIndex;
-			byteIndex = (int)Math.Min(pos, _fileLength - 1);
+			var pos = (long)line * _bytesPerLine + columnIndex;
+			byteIndex = Math.Min(pos, _fileLength - 1);
 			column = HexColumnKind.Ascii;
 			return true;
 		}
@@ -461,9 +467,10 @@ public sealed class HexPreviewControl : UserControl, IFileResourcePreview, IPrev
 	protected override void OnMouseWheel(MouseEventArgs e)
 	{
 		base.OnMouseWheel(e);
-		// One wheel notch of 120 gives 3 lines; integer division makes smaller deltas scroll
-		// nothing.
-		var lines = e.Delta / 120 * 3;
+		// One wheel notch of 120 gives 3 lines; smaller deltas add up until they make a line.
+		_wheelDelta += e.Delta;
+		var lines = _wheelDelta * 3 / 120;
+		_wheelDelta -= lines * 120 / 3;
 		// Same reachable top-line limit as in RecalculateLayout.
 		var maxScroll = Math.Max(0, _scrollBar.Maximum - _scrollBar.LargeChange + 1);
 		_scrollBar.Value = Math.Clamp(_scrollBar.Value - lines, 0, maxScroll);
@@ -778,8 +785,8 @@ public sealed class HexPreviewControl : UserControl, IFileResourcePreview, IPrev
 		if (column == HexColumnKind.Hex)
 		{
 			// Hex copy separates bytes with single spaces, e.g. "4A 0F 7E"; copying stops at the
-			// first byte that cannot be read.
-			for (var pos = selMin; pos <= selMax; pos++)
+			// first byte that cannot be read, or after one window's worth (4 MiB) of bytes.
+			for (var pos = selMin; pos <= selMax && pos - selMin < HexPreviewLogic.WINDOW_SIZE_BYTES; pos++)
 			{
 				if (!TryGetByte(pos, out var b))
 					break;
@@ -791,7 +798,7 @@ public sealed class HexPreviewControl : UserControl, IFileResourcePreview, IPrev
 		}
 		else
 		{
-			for (var pos = selMin; pos <= selMax; pos++)
+			for (var pos = selMin; pos <= selMax && pos - selMin < HexPreviewLogic.WINDOW_SIZE_BYTES; pos++)
 			{
 				if (!TryGetByte(pos, out var b))
 					break;
@@ -799,6 +806,8 @@ public sealed class HexPreviewControl : UserControl, IFileResourcePreview, IPrev
 			}
 		}
 
+		// Reading moved the loaded window to the selection; the visible lines are loaded again.
+		EnsureViewportWindowLoaded();
 		// Null signals nothing was read, so the clipboard is left unchanged.
 		return sb.Length > 0 ? sb.ToString() : null;
 	}
@@ -844,12 +853,20 @@ public sealed class HexPreviewControl : UserControl, IFileResourcePreview, IPrev
 
 		try
 		{
-			return new Font(_settings.FontFamily, _settings.FontSizeInPoints, fontStyle);
+			var font = new Font(_settings.FontFamily, _settings.FontSizeInPoints, fontStyle);
+			// An unknown family is replaced by a sans serif font rather than refused, so it falls
+			// back to Consolas at the configured size here.
+			if (string.Equals(font.Name, _settings.FontFamily, StringComparison.OrdinalIgnoreCase))
+				return font;
+
+			font.Dispose();
+			return new Font("Consolas", _settings.FontSizeInPoints, FontStyle.Regular);
 		}
 		catch (ArgumentException)
 		{
-			// An unknown font family falls back to Consolas at the configured size.
-			return new Font("Consolas", _settings.FontSizeInPoints, FontStyle.Regular);
+			// An invalid size or a style the family lacks falls back to Consolas at the default
+			// size.
+			return new Font("Consolas", new HexPreviewSettings().FontSizeInPoints, FontStyle.Regular);
 		}
 	}
 
@@ -875,8 +892,8 @@ public sealed class HexPreviewControl : UserControl, IFileResourcePreview, IPrev
 	{
 		return _settings.AsciiMode switch
 		{
-			HexAsciiMode.Oem => Encoding.GetEncoding(0),
-			HexAsciiMode.Ansi => Encoding.Default,
+			HexAsciiMode.Oem => Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.OEMCodePage),
+			HexAsciiMode.Ansi => Encoding.GetEncoding(System.Globalization.CultureInfo.CurrentCulture.TextInfo.ANSICodePage),
 			_ => Encoding.ASCII
 		};
 	}

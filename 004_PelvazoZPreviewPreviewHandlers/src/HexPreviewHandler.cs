@@ -147,6 +147,8 @@ public sealed class HexPreviewHandler : ConfigurablePreviewHandler<HexPreviewSet
 
         contextMenu.Items.Add(toggleItem);
         hexControl.ContextMenuStrip = contextMenu;
+        // A control does not own the menu assigned to it, so the menu goes with the container.
+        container.Disposed += (sender, e) => contextMenu.Dispose();
 
         return container;
     }

@@ -55,8 +55,9 @@ public static class HexPreviewLogic
 
         long windowEndExclusive = windowStart + windowByteCount;
         // Reloading within 512 KiB of either edge keeps buffered bytes ahead of the cursor in both
-        // directions.
-        return position < windowStart + WINDOW_MARGIN_BYTES || position >= windowEndExclusive - WINDOW_MARGIN_BYTES;
+        // directions; an edge at the start or end of the file can't move, so it never reloads.
+        return (position < windowStart + WINDOW_MARGIN_BYTES && windowStart > 0) ||
+            (position >= windowEndExclusive - WINDOW_MARGIN_BYTES && windowEndExclusive < fileLength);
     }
 
     /// <summary>

@@ -206,12 +206,13 @@ internal sealed class ImagePreviewControl : UserControl, IPreviewCommandHandler,
 
     private void OnPictureBoxMouseDown(object? sender, MouseEventArgs e)
     {
+        // Every press starts a new gesture, so a finished drag cannot block the next click.
+        _dragging = false;
         // Dragging is allowed only when not in fit mode, where scrolling is possible.
         if (e.Button != MouseButtons.Left || _fitToWindow)
         {
             return;
         }
-        _dragging = false;
         // Screen cursor coordinates are mapped into the panel; positions relative to the picture
         // box would shift as it scrolls under the mouse.
         _dragStart = _scrollPanel.PointToClient(Cursor.Position);

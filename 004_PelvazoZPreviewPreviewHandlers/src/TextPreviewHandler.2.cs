@@ -284,7 +284,7 @@ namespace Pelvazo.ZPreview.PreviewHandlers
             StatusTextChanged?.Invoke(this, EventArgs.Empty);
 
             // Not awaited on purpose; the status stays at "loading" until LoadTextAsync posts the
-            // result.
+            // result or the read error.
             _ = LoadTextAsync(preferredEncoding, _encodingCts.Token);
         }
 
@@ -461,6 +461,11 @@ namespace Pelvazo.ZPreview.PreviewHandlers
             }
 
             base.Dispose(disposing);
+            if (disposing)
+            {
+                // The text box does not own the font created for it.
+                _textBox.Font.Dispose();
+            }
         }
 
         private static Font CreateConfiguredFont(TextPreviewSettings settings)
@@ -486,7 +491,22 @@ namespace Pelvazo.ZPreview.PreviewHandlers
         private async Task LoadTextAsync(Encoding? preferredEncoding, CancellationToken cancellationToken)
         {
             // Resumes on the UI thread so the text box can be updated after the await.
-            var result = await ReadPreviewTextAsync(preferredEncoding, cancellationToken).ConfigureAwait(true);
+            TextPreviewLoadResult result;
+            try
+            {
+                result = await ReadPreviewTextAsync(preferredEncoding, cancellationToken).ConfigureAwait(true);
+            }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+            {
+                // A file that can't be opened or read shows the error instead of staying at loading.
+                if (!cancellationToken.IsCancellationRequested && !IsDisposed)
+                {
+                    _statusText = $"Text | Error: {exception.Message}";
+                    StatusTextChanged?.Invoke(this, EventArgs.Empty);
+                }
+
+                return;
+            }
 
             // A newer load or disposal may have happened while reading; a stale result must not
             // overwrite the text.

@@ -169,13 +169,13 @@ public sealed class WindowsPreviewHandler :
         bool isPreferredForFile,
         string? fallbackDisplayName = null)
     {
-        if (string.IsNullOrWhiteSpace(clsidText))
+        // A blank or malformed CLSID value gives no registration.
+        if (string.IsNullOrWhiteSpace(clsidText) || !Guid.TryParse(clsidText, out var clsid))
         {
             return null;
         }
 
-        // Guid.Parse throws FormatException on a malformed CLSID value; nothing here catches it.
-        var normalizedGuid = Guid.Parse(clsidText).ToString("B").ToUpperInvariant();
+        var normalizedGuid = clsid.ToString("B").ToUpperInvariant();
         // Display name order: the value found while enumerating, then the PreviewHandlers lists,
         // then the CLSID key default, then the CLSID itself.
         var displayName = fallbackDisplayName ?? ResolvePreviewHandlerDisplayName(normalizedGuid, clsidText) ?? normalizedGuid;

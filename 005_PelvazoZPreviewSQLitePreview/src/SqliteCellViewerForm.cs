@@ -116,7 +116,7 @@ internal sealed class SqliteCellViewerForm : Form
                 Dock = DockStyle.Fill,
                 Orientation = Orientation.Horizontal,
                 FixedPanel = FixedPanel.Panel2,
-                Panel2Collapsed = true
+                Panel2Collapsed = hexSettings.InspectorVisible != true
             };
 
             // This runs on the first layout only, once the container has its real size. For
@@ -195,7 +195,7 @@ internal sealed class SqliteCellViewerForm : Form
                 UpdateInspectorFromSelection();
             };
 
-            var toggleItem = new ToolStripMenuItem("Show Inspector");
+            var toggleItem = new ToolStripMenuItem(container.Panel2Collapsed ? "Show Inspector" : "Hide Inspector");
             toggleItem.Click += (_, _) =>
             {
                 // A pending tick is dropped so it cannot update the pane after it is hidden.

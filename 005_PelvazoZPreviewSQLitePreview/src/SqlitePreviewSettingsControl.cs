@@ -184,6 +184,7 @@ internal sealed class SqlitePreviewSettingsControl : UserControl
 
     private void ApplyEditorFont()
     {
+        var previousFont = _queryTextBox.Font;
         try
         {
             _queryTextBox.Font = CreateFont(
@@ -197,6 +198,12 @@ internal sealed class SqlitePreviewSettingsControl : UserControl
                 "Consolas",
                 _settings.EditorFontSizeInPoints,
                 nameof(FontStyle.Regular));
+        }
+
+        // The font replaced by an edit was made here; the first call replaces the shared default.
+        if (!ReferenceEquals(previousFont, Control.DefaultFont))
+        {
+            previousFont.Dispose();
         }
     }
 

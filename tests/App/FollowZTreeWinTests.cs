@@ -22,6 +22,10 @@ public sealed class FollowZTreeWinTests
             Assert.Equal("Handler: Text | Size: 8 bytes | Encoding: utf-8 | Text | 3 lines", app.Status);
             Assert.Equal("Text", app.SelectedHandler);
             Assert.Equal("ZPreview", app.Form.Text.Split(' ').Last());
+
+            File.Delete(path);
+            app.Key(0x72);
+            Ui.WaitFor(() => app.Status.StartsWith("Handler: Text | The file no longer exists |"), "the status of a deleted file", () => app.Status);
         });
     }
 
@@ -158,6 +162,24 @@ public sealed class FollowZTreeWinTests
             app.RunCommand("Toggle Minimize");
             Ui.WaitFor(() => app.Form.WindowState == FormWindowState.Normal, "the restored window");
             app.WaitForPreview(second, "Text");
+
+            // Frozen: restoring shows the frozen file, and unfreezing while minimized waits for
+            // the restore.
+            app.RunCommand("Toggle Freeze");
+            app.Select(first);
+            Ui.WaitFor(() => app.Status == "Preview is frozen; changes are being held.", "the held change");
+            app.RunCommand("Toggle Minimize");
+            Ui.WaitFor(() => app.Form.WindowState == FormWindowState.Minimized, "the minimized window");
+            app.RunCommand("Toggle Minimize");
+            Ui.WaitFor(() => app.Form.WindowState == FormWindowState.Normal, "the restored window");
+            Ui.WaitFor(() => app.FileLabel.Text == second + " [Frozen]" && app.Status.StartsWith("Handler: Text |"), "the frozen file again", () => app.FileLabel.Text);
+
+            app.RunCommand("Toggle Minimize");
+            Ui.WaitFor(() => app.Form.WindowState == FormWindowState.Minimized, "the minimized window");
+            app.RunCommand("Toggle Freeze");
+            Assert.Equal("Preview is paused because the window is minimized.", app.Preview!.Text);
+            app.RunCommand("Toggle Minimize");
+            app.WaitForPreview(first, "Text");
         });
     }
 

@@ -53,6 +53,31 @@ public sealed class HandlerChoiceTests
     }
 
     [Fact]
+    public void RegisteredShellPreviewHandlersAreOfferedAndMalformedEntriesSkipped()
+    {
+        const string keyPath = "SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\PreviewHandlers";
+        const string clsid = "{0A1B2C3D-4E5F-6071-8293-A4B5C6D7E8F9}";
+        var path = _files.Write("shell.txt", "s");
+        using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(keyPath))
+        {
+            key.SetValue(clsid, "Sample Shell Preview");
+            key.SetValue("not-a-clsid", "Broken Entry");
+        }
+
+        try
+        {
+            using var app = new AppHost(show: false);
+            var catalog = app.Get<PreviewHandlerCatalog>();
+            Assert.Contains(catalog.ConfigurableHandlers, handler => handler.DisplayName == "Sample Shell Preview");
+            Assert.Contains(catalog.GetSupportedHandlers(path), handler => handler.Id == "builtin.shell." + clsid);
+        }
+        finally
+        {
+            Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(keyPath);
+        }
+    }
+
+    [Fact]
     public void CommandsMenuListsAppAndActiveHandlerCommandsWithShortcuts()
     {
         var path = _files.Write("menu.txt", "m");

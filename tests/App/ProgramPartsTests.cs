@@ -73,7 +73,7 @@ public sealed class ProgramPartsTests
     {
         const string source = @"
 using Pelvazo.ZPreview.Abstractions;
-public sealed class SamplePluginHandler : PreviewHandlerBase
+public class SamplePluginHandler : PreviewHandlerBase
 {
     public override string Id { get { return ""plugin.sample""; } }
     public override string DisplayName { get { return ""Sample Plugin""; } }
@@ -83,6 +83,10 @@ public sealed class SamplePluginHandler : PreviewHandlerBase
     {
         return new System.Windows.Forms.Label { Text = ""sample: "" + filePath };
     }
+}
+public sealed class BrokenPluginHandler : SamplePluginHandler
+{
+    public BrokenPluginHandler(System.IO.Stream unregisteredService) { }
 }";
         using var compiler = new Microsoft.CSharp.CSharpCodeProvider();
         var parameters = new CompilerParameters { OutputAssembly = outputPath };

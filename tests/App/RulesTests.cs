@@ -67,6 +67,9 @@ public sealed class RulesTests
         Assert.Equal("app.one", one!.Id);
         Assert.True(PreviewCommandResolver.TryParseShortcut("Shift+PageDown", out var keys));
         Assert.Equal(Keys.Shift | Keys.PageDown, keys);
+        Assert.True(PreviewCommandResolver.TryParseShortcut("Delete", out var delete));
+        Assert.Equal(Keys.Delete, delete);
+        Assert.NotEqual("Ctrl+Delete", ShortcutDisplay.Format(Keys.Control | Keys.Insert));
     }
 
     [Fact]

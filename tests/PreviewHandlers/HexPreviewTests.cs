@@ -30,9 +30,7 @@ public sealed class HexPreviewTests
         Ui.Run(() =>
         {
             var container = handler.CreatePreviewControl(path);
-            using var form = Ui.Host(container);
-            var hex = Ui.Find<HexPreviewControl>(container);
-            Ui.WaitFor(() => hex.StatusText.StartsWith("Hex |"), "the hex load");
+            using var form = ShowHex(container, out var hex);
             Assert.EndsWith("full file", hex.StatusText);
 
             hex.TryExecuteCommand("builtin.hex.moveRight");
@@ -56,6 +54,71 @@ public sealed class HexPreviewTests
             Assert.Equal(0, hex.GetSelectionLength());
             hex.TryExecuteCommand("builtin.hex.selectAll");
             Assert.Equal(64, hex.GetSelectionLength());
+        });
+    }
+
+    /// <summary>
+    /// On the UI thread: shows the preview and waits until its hex view has loaded.
+    /// </summary>
+    private static Form ShowHex(Control preview, out HexPreviewControl hex)
+    {
+        var form = Ui.Host(preview);
+        var loaded = hex = preview as HexPreviewControl ?? Ui.Find<HexPreviewControl>(preview);
+        Ui.WaitFor(() => loaded.StatusText.StartsWith("Hex |"), "the hex load");
+        return form;
+    }
+
+    private static void MouseDownAt(HexPreviewControl hex, string columnField)
+    {
+        var x = (float)typeof(HexPreviewControl).GetField(columnField, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(hex)!;
+        typeof(Control).GetMethod("OnMouseDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+            .Invoke(hex, [new MouseEventArgs(MouseButtons.Left, 1, (int)x + 1, 1, 0)]);
+    }
+
+    [Fact]
+    public void BytesPastTwoGibibytesCanBeClickedAndCopyingStopsAfterOneWindow()
+    {
+        var path = Path.Combine(_files.Directory, "sparse.bin");
+        using (var stream = File.Create(path))
+            stream.SetLength(3L * 1024 * 1024 * 1024);
+        using var handler = new HexPreviewHandler(new MemoryUiStateStore());
+
+        Ui.Run(() =>
+        {
+            using var form = ShowHex(handler.CreatePreviewControl(path), out var hex);
+            hex.TryExecuteCommand("builtin.hex.scrollToEnd");
+            MouseDownAt(hex, "_hexColumnX");
+            Assert.Equal(1, hex.GetSelectionLength());
+
+            using var fiveForm = ShowHex(handler.CreatePreviewControl(_files.Write("five.bin", new byte[5 * 1024 * 1024])), out var five);
+            five.TryExecuteCommand("builtin.hex.selectAll");
+            five.TryExecuteCommand("builtin.hex.copySelection");
+            Assert.Equal(HexPreviewLogic.WINDOW_SIZE_BYTES * 3 - 1, Clipboard.GetText().Length);
+        });
+    }
+
+    [Theory]
+    [InlineData(HexAsciiMode.Oem, "\u0398")]
+    [InlineData(HexAsciiMode.Ansi, "\u00e9")]
+    public void TheAsciiColumnDecodesWithTheChosenCodePage(HexAsciiMode mode, string expected)
+    {
+        var path = _files.Write("high.bin", new byte[] { 0xE9 });
+
+        Ui.Run(() =>
+        {
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("en-US");
+            try
+            {
+                using var form = ShowHex(new HexPreviewControl(path, new HexPreviewSettings { AsciiMode = mode }), out var hex);
+                MouseDownAt(hex, "_asciiColumnX");
+                Assert.True(hex.TryHandleCommand(Keys.Control | Keys.C));
+                Assert.Equal(expected, Clipboard.GetText());
+            }
+            finally
+            {
+                System.Globalization.CultureInfo.CurrentCulture = culture;
+            }
         });
     }
 
@@ -109,6 +172,8 @@ public sealed class HexPreviewTests
         Assert.False(HexPreviewLogic.ShouldReloadWindow(10, 0, 1000, 1000));
         Assert.True(HexPreviewLogic.ShouldReloadWindow(4 * mib - 10, 0, (int)(4 * mib), 10 * mib));
         Assert.False(HexPreviewLogic.ShouldReloadWindow(2 * mib, 0, (int)(4 * mib), 10 * mib));
+        Assert.False(HexPreviewLogic.ShouldReloadWindow(10, 0, (int)(4 * mib), 10 * mib));
+        Assert.False(HexPreviewLogic.ShouldReloadWindow(10 * mib - 10, 6 * mib, (int)(4 * mib), 10 * mib));
         Assert.True(HexPreviewLogic.DoesViewportRequireWindowReload(5 * mib, 5 * mib + 100, 0, (int)(4 * mib), 10 * mib));
         Assert.False(HexPreviewLogic.DoesViewportRequireWindowReload(200, 100, 0, (int)(4 * mib), 10 * mib));
         Assert.Equal("Hex | 16 bytes/line | virtualized window 4 MiB", HexPreviewLogic.BuildLoadedStatus(16, 10 * mib, (int)(4 * mib)));

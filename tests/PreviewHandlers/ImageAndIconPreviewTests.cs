@@ -34,6 +34,24 @@ public sealed class ImageAndIconPreviewTests
 
             commands.TryExecuteCommand("builtin.image.resetZoom");
             Assert.EndsWith("Fit", status.StatusText);
+
+            // A click leaves fit mode, a drag scrolls without toggling, and after a reset to fit
+            // the next click leaves it again.
+            var picture = Ui.Find<PictureBox>(control);
+            void Mouse(string method) => typeof(Control).GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
+                .Invoke(picture, [new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0)]);
+            Mouse("OnMouseClick");
+            Assert.EndsWith("1:1", status.StatusText);
+            Mouse("OnMouseDown");
+            Cursor.Position += new Size(20, 20);
+            Mouse("OnMouseMove");
+            Mouse("OnMouseClick");
+            Mouse("OnMouseUp");
+            Assert.EndsWith("1:1", status.StatusText);
+            commands.TryExecuteCommand("builtin.image.resetZoom");
+            Mouse("OnMouseDown");
+            Mouse("OnMouseClick");
+            Assert.EndsWith("1:1", status.StatusText);
         });
     }
 

@@ -38,6 +38,10 @@ public sealed class TextPreviewTests
             Assert.True(((TextPreviewControl)control).SetEncoding("iso-8859-1"));
             Ui.WaitFor(() => encodingAware.CurrentEncodingWebName == "iso-8859-1", "the reload");
             Assert.EndsWith("second caf\u00c3\u00a9", textBox.Text);
+
+            File.Delete(path);
+            Assert.True(((TextPreviewControl)control).SetEncoding("utf-8"));
+            Ui.WaitFor(() => status.StatusText.StartsWith("Text | Error:"), "the read error", () => status.StatusText);
         });
     }
 

@@ -10,9 +10,9 @@ public sealed class SqlitePreviewTests
 {
     private readonly TestFiles _files = new();
 
-    private sealed class NoUiState : IPreviewUiStateStore
+    private sealed class FixedUiState(bool? inspectorVisible = null) : IPreviewUiStateStore
     {
-        public bool? GetInspectorVisible(string? previewContextId) => null;
+        public bool? GetInspectorVisible(string? previewContextId) => inspectorVisible;
 
         public void SetInspectorVisible(string? previewContextId, bool isVisible)
         {
@@ -39,7 +39,7 @@ public sealed class SqlitePreviewTests
     [Fact]
     public void ClaimedByHeaderNotByName()
     {
-        using var handler = new SqlitePreviewHandler(new NoUiState());
+        using var handler = new SqlitePreviewHandler(new FixedUiState());
         Assert.True(handler.CanPreview(CreateDatabase()));
         Assert.False(handler.CanPreview(_files.Write("fake.db", "SQLite format 2 but text")));
     }
@@ -48,7 +48,7 @@ public sealed class SqlitePreviewTests
     public void ListsObjectsRunsTheTemplateAndSortsTheRows()
     {
         var path = CreateDatabase();
-        using var handler = new SqlitePreviewHandler(new NoUiState());
+        using var handler = new SqlitePreviewHandler(new FixedUiState());
 
         Ui.Run(() =>
         {
@@ -83,7 +83,7 @@ public sealed class SqlitePreviewTests
     public void ToggleStopsALongQueryAndBadSqlShowsItsError()
     {
         var path = CreateDatabase();
-        using var handler = new SqlitePreviewHandler(new NoUiState());
+        using var handler = new SqlitePreviewHandler(new FixedUiState());
 
         Ui.Run(() =>
         {
@@ -108,10 +108,23 @@ public sealed class SqlitePreviewTests
     }
 
     [Fact]
+    public void BlobCellsOpenInHexWithTheRememberedInspector()
+    {
+        Ui.Run(() =>
+        {
+            using var font = new Font(FontFamily.GenericMonospace, 9f);
+            using var viewer = new SqliteCellViewerForm(new byte[] { 1, 2 }, font, new FixedUiState(inspectorVisible: true));
+            Assert.False(Ui.Find<SplitContainer>(viewer).Panel2Collapsed);
+            var hex = Ui.Find<Pelvazo.ZPreview.PreviewHandlers.HexPreviewControl>(viewer);
+            Assert.Equal("Hide Inspector", hex.ContextMenuStrip!.Items[0].Text);
+        });
+    }
+
+    [Fact]
     public void ReleasingFreesTheFile()
     {
         var path = CreateDatabase();
-        using var handler = new SqlitePreviewHandler(new NoUiState());
+        using var handler = new SqlitePreviewHandler(new FixedUiState());
 
         Ui.Run(() =>
         {
