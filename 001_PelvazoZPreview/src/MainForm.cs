@@ -501,15 +501,15 @@ public sealed class MainForm : Form
         _isFrozen = isFrozen;
         _freezeButton.Text = isFrozen ? "Resume Following" : "Freeze";
 
-        if (!isFrozen && _isPaused)
-        {
-            // While minimized the held path stays pending; restoring the window loads it.
-            UpdateFileLabel(_displayedPath, isPaused: true, isFrozen: false);
-            return;
-        }
-
         if (!isFrozen)
         {
+            if (_isPaused)
+            {
+                // While minimized the held path stays pending; restoring the window loads it.
+                UpdateFileLabel(_displayedPath, isPaused: true, isFrozen: false);
+                return;
+            }
+
             // Unfreezing loads the last path held while frozen, so selection changes made during
             // the freeze are not lost.
             var pendingPath = _pendingPath ?? _controller.CurrentPath;

@@ -777,7 +777,8 @@ public sealed class HexPreviewControl : UserControl, IFileResourcePreview, IPrev
 	private string? CopySelectedBytes(HexColumnKind column)
 	{
 		var selMin = SelectionMin;
-		var selMax = SelectionMax;
+		// At most one window's worth (4 MiB) of the selection is copied.
+		var selMax = Math.Min(SelectionMax, selMin + HexPreviewLogic.WINDOW_SIZE_BYTES - 1);
 		if (selMin < 0 || selMax < 0)
 			return null;
 
@@ -785,8 +786,8 @@ public sealed class HexPreviewControl : UserControl, IFileResourcePreview, IPrev
 		if (column == HexColumnKind.Hex)
 		{
 			// Hex copy separates bytes with single spaces, e.g. "4A 0F 7E"; copying stops at the
-			// first byte that cannot be read, or after one window's worth (4 MiB) of bytes.
-			for (var pos = selMin; pos <= selMax && pos - selMin < HexPreviewLogic.WINDOW_SIZE_BYTES; pos++)
+			// first byte that cannot be read.
+			for (var pos = selMin; pos <= selMax; pos++)
 			{
 				if (!TryGetByte(pos, out var b))
 					break;
@@ -798,7 +799,7 @@ public sealed class HexPreviewControl : UserControl, IFileResourcePreview, IPrev
 		}
 		else
 		{
-			for (var pos = selMin; pos <= selMax && pos - selMin < HexPreviewLogic.WINDOW_SIZE_BYTES; pos++)
+			for (var pos = selMin; pos <= selMax; pos++)
 			{
 				if (!TryGetByte(pos, out var b))
 					break;

@@ -191,8 +191,7 @@ public sealed class FollowZTreeWinTests
 
         Ui.Run(() =>
         {
-            void ClickLabel() => typeof(Control).GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-                .Invoke(app.FileLabel, [EventArgs.Empty]);
+            void ClickLabel() => Ui.Raise(app.FileLabel, "OnClick", EventArgs.Empty);
 
             ClickLabel();
             Assert.Equal("No path available to copy.", app.Status);

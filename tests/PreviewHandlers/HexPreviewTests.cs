@@ -71,8 +71,7 @@ public sealed class HexPreviewTests
     private static void MouseDownAt(HexPreviewControl hex, string columnField)
     {
         var x = (float)typeof(HexPreviewControl).GetField(columnField, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(hex)!;
-        typeof(Control).GetMethod("OnMouseDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-            .Invoke(hex, [new MouseEventArgs(MouseButtons.Left, 1, (int)x + 1, 1, 0)]);
+        Ui.Raise(hex, "OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, (int)x + 1, 1, 0));
     }
 
     [Fact]

@@ -38,8 +38,7 @@ public sealed class ImageAndIconPreviewTests
             // A click leaves fit mode, a drag scrolls without toggling, and after a reset to fit
             // the next click leaves it again.
             var picture = Ui.Find<PictureBox>(control);
-            void Mouse(string method) => typeof(Control).GetMethod(method, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-                .Invoke(picture, [new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0)]);
+            void Mouse(string method) => Ui.Raise(picture, method, new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
             Mouse("OnMouseClick");
             Assert.EndsWith("1:1", status.StatusText);
             Mouse("OnMouseDown");

@@ -75,9 +75,7 @@ public sealed class SqlitePreviewTests
         });
     }
 
-    private static void ClickColumn(ListView grid, int column) =>
-        typeof(ListView).GetMethod("OnColumnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-            .Invoke(grid, [new ColumnClickEventArgs(column)]);
+    private static void ClickColumn(ListView grid, int column) => Ui.Raise(grid, "OnColumnClick", new ColumnClickEventArgs(column));
 
     [Fact]
     public void ToggleStopsALongQueryAndBadSqlShowsItsError()
