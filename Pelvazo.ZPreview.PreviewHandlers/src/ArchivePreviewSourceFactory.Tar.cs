@@ -17,7 +17,7 @@ internal static partial class ArchivePreviewSourceFactory
         }
 
         stream.Position = TarMagicOffset;
-        Span<byte> magic = stackalloc byte[5];
+        Span<byte> magic = stackalloc byte[TarSignature.Length];
         return stream.Read(magic) == magic.Length && magic.SequenceEqual(TarSignature);
     }
 }

@@ -173,31 +173,31 @@ public sealed partial class HexInspectorPanel : UserControl
         {
             // G9 for float and G17 for double give enough digits for the printed text to parse
             // back to the same value.
-            var i = BinaryPrimitives.ReadSingleLittleEndian(data);
-            AddRow("Float", i.ToString("G9"));
+            var value = BinaryPrimitives.ReadSingleLittleEndian(data);
+            AddRow("Float", value.ToString("G9"));
         }
 
         if (Settings.ShowDouble && data.Length >= sizeof(double))
         {
-            var i = BinaryPrimitives.ReadDoubleLittleEndian(data);
-            AddRow("Double", i.ToString("G17"));
+            var value = BinaryPrimitives.ReadDoubleLittleEndian(data);
+            AddRow("Double", value.ToString("G17"));
         }
 
         if (Settings.ShowDecimal && data.Length >= 16)
         {
             try
             {
-                var i32 = BinaryPrimitives.ReadInt32LittleEndian(data);
-                var i64 = BinaryPrimitives.ReadInt32LittleEndian(data[4..]);
-                var i96 = BinaryPrimitives.ReadInt32LittleEndian(data[8..]);
-                var i128 = BinaryPrimitives.ReadInt32LittleEndian(data[12..]);
+                var lo = BinaryPrimitives.ReadInt32LittleEndian(data);
+                var mid = BinaryPrimitives.ReadInt32LittleEndian(data[4..]);
+                var hi = BinaryPrimitives.ReadInt32LittleEndian(data[8..]);
+                var flags = BinaryPrimitives.ReadInt32LittleEndian(data[12..]);
                 // The sign is the top bit of the fourth int and the scale comes from bits 16 to
                 // 22. A scale above 28 gets no row, because the decimal constructor rejects it.
-                var isNegative = (i128 & int.MinValue) != 0;
-                var scale = (byte)((i128 >> 16) & 0x7F);
+                var isNegative = (flags & int.MinValue) != 0;
+                var scale = (byte)((flags >> 16) & 0x7F);
                 if (scale <= 28)
                 {
-                    var dec = new decimal(i32, i64, i96, isNegative, scale);
+                    var dec = new decimal(lo, mid, hi, isNegative, scale);
                     AddRow("Decimal", dec.ToString());
                 }
             }
@@ -280,7 +280,7 @@ public sealed partial class HexInspectorPanel : UserControl
         {
             // DateTimeOffset: 8 байт тики + 2 байта смещение
             var ticks = BinaryPrimitives.ReadInt64LittleEndian(data);
-            var offset = (short)BinaryPrimitives.ReadInt16LittleEndian(data[8..]);
+            var offset = BinaryPrimitives.ReadInt16LittleEndian(data[8..]);
             // DateTimeOffset only accepts offsets within plus or minus 14 hours, which is 840
             // minutes. A pair that passes this check but whose UTC time falls outside the DateTime
             // range still throws and is skipped.

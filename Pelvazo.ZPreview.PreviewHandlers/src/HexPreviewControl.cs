@@ -29,7 +29,6 @@ public sealed class HexPreviewControl : UserControl, IFileResourcePreview, IPrev
 	private float _lineHeight;
 	private float _hexColumnX;
 	private float _asciiColumnX;
-	private float _totalLineWidth;
 	private int _visibleLines;
 	private int _totalLines;
 	private byte[] _windowData = [];
@@ -248,7 +247,6 @@ public sealed class HexPreviewControl : UserControl, IFileResourcePreview, IPrev
 		// With 16 bytes per line, the hex block is 16 * 3 - 1 = 47 characters wide (no trailing
 		// space), so ASCII starts at 10 + 47 + 2 = 59 characters.
 		_asciiColumnX = _hexColumnX + (_bytesPerLine * 3 - 1) * _charWidth + 2f * _charWidth;
-		_totalLineWidth = _asciiColumnX + _bytesPerLine * _charWidth;
 		// Ceiling division: a 33-byte file at 16 bytes per line needs 3 lines.
 		_totalLines = _fileLength <= 0 ? 0 : (int)((_fileLength + _bytesPerLine - 1) / _bytesPerLine);
 		_visibleLines = _lineHeight > 0 ? (int)(ClientSize.Height / _lineHeight) : 1;
@@ -276,10 +274,7 @@ public sealed class HexPreviewControl : UserControl, IFileResourcePreview, IPrev
 		var sel0 = SelectionMin;
 		var sel1 = SelectionMax;
 
-		using var offsetBrush = new SolidBrush(SystemColors.GrayText);
-		using var textBrush = new SolidBrush(ForeColor);
 		using var activeHighlightBrush = new SolidBrush(SystemColors.Highlight);
-		using var activeTextBrush = new SolidBrush(SystemColors.HighlightText);
 		using var mirrorHighlightBrush = new SolidBrush(_mirrorHighlight);
 
 		for (var line = 0; line < linesToDraw; line++)
@@ -319,11 +314,11 @@ public sealed class HexPreviewControl : UserControl, IFileResourcePreview, IPrev
 				if (selected)
 				{
 					var hexActive = _activeColumn == HexColumnKind.Hex;
-					var b = hexActive ? activeHighlightBrush : mirrorHighlightBrush;
-					var f = hexActive ? SystemColors.HighlightText : ForeColor;
+					var highlightBrush = hexActive ? activeHighlightBrush : mirrorHighlightBrush;
+					var textColor = hexActive ? SystemColors.HighlightText : ForeColor;
 					var rect = new RectangleF(hexX, y, _charWidth * 2, _lineHeight);
-					graphics.FillRectangle(b, rect);
-					TextRenderer.DrawText(graphics, hexText, Font, new Point(hexX, (int)y), f, TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix);
+					graphics.FillRectangle(highlightBrush, rect);
+					TextRenderer.DrawText(graphics, hexText, Font, new Point(hexX, (int)y), textColor, TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix);
 				}
 				else
 				{
@@ -336,11 +331,11 @@ public sealed class HexPreviewControl : UserControl, IFileResourcePreview, IPrev
 				if (selected)
 				{
 					var asciiActive = _activeColumn == HexColumnKind.Ascii;
-					var b = asciiActive ? activeHighlightBrush : mirrorHighlightBrush;
-					var f = asciiActive ? SystemColors.HighlightText : ForeColor;
+					var highlightBrush = asciiActive ? activeHighlightBrush : mirrorHighlightBrush;
+					var textColor = asciiActive ? SystemColors.HighlightText : ForeColor;
 					var rect = new RectangleF(asciiX, y, _charWidth, _lineHeight);
-					graphics.FillRectangle(b, rect);
-					TextRenderer.DrawText(graphics, asciiText, Font, new Point(asciiX, (int)y), f, TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix);
+					graphics.FillRectangle(highlightBrush, rect);
+					TextRenderer.DrawText(graphics, asciiText, Font, new Point(asciiX, (int)y), textColor, TextFormatFlags.NoPadding | TextFormatFlags.NoPrefix);
 				}
 				else
 				{
@@ -782,7 +777,7 @@ public sealed class HexPreviewControl : UserControl, IFileResourcePreview, IPrev
 		if (selMin < 0 || selMax < 0)
 			return null;
 
-		var sb = new System.Text.StringBuilder();
+		var sb = new StringBuilder();
 		if (column == HexColumnKind.Hex)
 		{
 			// Hex copy separates bytes with single spaces, e.g. "4A 0F 7E"; copying stops at the

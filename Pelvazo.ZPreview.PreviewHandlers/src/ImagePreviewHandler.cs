@@ -216,8 +216,8 @@ internal sealed class ImagePreviewControl : UserControl, IPreviewCommandHandler,
         // Screen cursor coordinates are mapped into the panel; positions relative to the picture
         // box would shift as it scrolls under the mouse.
         _dragStart = _scrollPanel.PointToClient(Cursor.Position);
-        // AutoScrollPosition reads back negative values, which is why line 219 negates the start
-        // position.
+        // AutoScrollPosition reads back negative values, which is why OnPictureBoxMouseMove negates
+        // the start position.
         _scrollStart = _scrollPanel.AutoScrollPosition;
         _pictureBox.Capture = true;
     }

@@ -59,7 +59,7 @@ public sealed class TextPreviewHandler : ConfigurablePreviewHandler<TextPreviewS
             }
 
             // CR, LF, tab and form feed count as normal text and not as control bytes.
-            if (value < 0x20 && value != (byte)'\r' && value != (byte)'\n' && value != (byte)'\t' && value != (byte)'\f')
+            if (value < 0x20 && value != '\r' && value != '\n' && value != '\t' && value != '\f')
             {
                 controlCount++;
             }

@@ -643,6 +643,6 @@ internal sealed class PreviewHandlerSite : IPreviewHandlerFrame
     public int TranslateAccelerator(ref NativeMessage message)
     {
         // Always S_FALSE: keystrokes are never handled by the host, disposed or not.
-        return _owner.IsDisposed ? S_FALSE : S_FALSE;
+        return S_FALSE;
     }
 }

@@ -42,8 +42,7 @@ public static class FossilBuildInfoProvider
                 continue;
             }
 
-            var value = line[2..].Trim();
-            return value;
+            return line[2..].Trim();
         }
 
         return null;

@@ -761,7 +761,7 @@ public sealed class MainForm : Form
         SetStatus(BuildStatusText(_displayedPath, _activeHandler, _activePreviewControl));
     }
 
-    private void ShowConfigurationPlaceholder()
+    private void ShowConfigurationDialog()
     {
         using var dialog = new ConfigurationForm(_loggerFactory.CreateLogger<ConfigurationForm>(), _catalog, _commandService, _settingsService);
         if (dialog.ShowDialog(this) == DialogResult.OK)
@@ -926,7 +926,7 @@ public sealed class MainForm : Form
         {
             try
             {
-                ShowConfigurationPlaceholder();
+                ShowConfigurationDialog();
             }
             finally
             {

@@ -20,14 +20,12 @@ public sealed class PreviewCommandService
 
     public IReadOnlyList<PreviewCommandDefinition> GetAllDefinitions()
     {
-        var resolver = CreateResolver();
-        return resolver.Definitions;
+        return CreateResolver().Definitions;
     }
 
     public IReadOnlyList<Keys> GetShortcuts(string commandId)
     {
-        var resolver = CreateResolver();
-        return resolver.GetShortcuts(commandId);
+        return CreateResolver().GetShortcuts(commandId);
     }
 
     public string GetPrimaryShortcutDisplay(string commandId)

@@ -160,9 +160,9 @@ public sealed class PreviewHandlerCatalog : IDisposable
 
         supported.Sort((left, right) =>
         {
-            var selectionCompare = left.DefaultPriority.CompareTo(right.DefaultPriority);
-            return selectionCompare != 0
-                ? selectionCompare
+            var priorityCompare = left.DefaultPriority.CompareTo(right.DefaultPriority);
+            return priorityCompare != 0
+                ? priorityCompare
                 : StringComparer.CurrentCultureIgnoreCase.Compare(left.DisplayName, right.DisplayName);
         });
 

@@ -16,12 +16,10 @@ internal static class PreviewHandlerSelectionResolver
     {
         // Ids are looked up only among enabled handlers, so a stale preferred or remembered id
         // falls through.
-        var selected = ResolveHandlerById(enabledHandlers, preferredHandlerId)
+        return ResolveHandlerById(enabledHandlers, preferredHandlerId)
             ?? ResolveHandlerById(enabledHandlers, rememberedHandlerId)
             ?? automaticHandlers.FirstOrDefault()
             ?? enabledHandlers.FirstOrDefault();
-
-        return selected;
     }
 
     public static IPreviewHandler? ResolveHandlerById(

@@ -239,7 +239,7 @@ public sealed class PreviewSettingsService : IPreviewUiStateStore
 
             // The special "registered" id stands for the first shell handler marked "
             // (registered)", whatever its real id.
-            var handler = string.Equals(preference.Id, "builtin.shell.registered", StringComparison.Ordinal)
+            var handler = string.Equals(preference.Id, RegisteredWindowsPreviewHandlerPlaceholder.PlaceholderId, StringComparison.Ordinal)
                 ? registeredHandler
                 : handlersById.GetValueOrDefault(preference.Id);
             // seenIds drops a handler reached twice, e.g. both by its own id and via the
@@ -321,7 +321,7 @@ public sealed class PreviewSettingsService : IPreviewUiStateStore
 
     private static bool IsSpecialPreferenceId(string handlerId)
     {
-        return string.Equals(handlerId, "builtin.shell.registered", StringComparison.Ordinal);
+        return string.Equals(handlerId, RegisteredWindowsPreviewHandlerPlaceholder.PlaceholderId, StringComparison.Ordinal);
     }
 
     private static List<PreviewHandlerPreference> MergePreferences(

@@ -75,11 +75,11 @@ public struct SentinelHeader
         writer.Write((byte)Handshake);
         writer.Write((byte)ScreenStatus);
         writer.Write((byte)Command);
-        writer.Write((byte)CommandChar);
+        writer.Write(CommandChar);
 
         writer.Write((byte)Page);
         writer.Write((byte)8);
-        writer.Write((byte)Revision);
+        writer.Write(Revision);
         writer.Write((byte)Stats);
         // BlockSize and the reserved bytes are written as constants, whatever the fields hold.
         writer.Write(new byte[5]);
