@@ -1,15 +1,8 @@
 using System.Text;
-
 using System.Windows.Forms;
-
-
 using Pelvazo.ZPreview.Abstractions;
 
-
 namespace Pelvazo.ZPreview.PreviewHandlers;
-
-
-
 
 public sealed class HexPreviewControl : UserControl, IFileResourcePreview, IPreviewCommandHandler, IPreviewStatusSource
 {
